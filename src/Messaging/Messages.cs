@@ -42,7 +42,7 @@ namespace BusinessLayer.Common.Messaging
                 TranslationByMarkupExtension.TranslationManager.Instance.CurrentLanguage = _culture;
             }
 
-            var res = TranslationByMarkupExtension.TranslationManager.Instance.Translate(id);
+            var res = _provider.GetMessage(id);
 
             return res.ToString();
         }
