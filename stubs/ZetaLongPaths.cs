@@ -57,9 +57,8 @@ namespace ZetaLongPaths
             var mode = creationDisposition == Native.CreationDisposition.CreateAlways ? FileMode.Create : FileMode.Open;
             var access = (fileAccess.HasFlag(Native.FileAccess.GenericRead) ? System.IO.FileAccess.Read : 0) |
                          (fileAccess.HasFlag(Native.FileAccess.GenericWrite) ? System.IO.FileAccess.Write : 0);
-            var share = (fileShare.HasFlag(Native.FileShare.Read) ? System.IO.FileShare.Read : System.IO.FileShare.None) |
-                        (fileShare.HasFlag(Native.FileShare.Write) ? System.IO.FileShare.Write : System.IO.FileShare.None);
-            return File.OpenHandle(path, mode, access, share);
+            // The share flags carry the same values as System.IO.FileShare's.
+            return File.OpenHandle(path, mode, access, (System.IO.FileShare)fileShare);
         }
     }
 }
