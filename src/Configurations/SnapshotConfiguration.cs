@@ -36,7 +36,7 @@ namespace BusinessLayer.Common.Configurations
             }
             catch
             {
-                DocumentsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents", "MSI Generator");
+                DocumentsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents");
             }
 
             VendorMSIsProperties = new SortedDictionary<string, SortedDictionary<string, string>>();
@@ -267,10 +267,15 @@ namespace BusinessLayer.Common.Configurations
 
         /// <summary>
         /// The whole per-user file is rebuilt from the current values, so sections not written
-        /// here, such as configuration nodes, are lost from it. The directory must already exist.
+        /// here, such as configuration nodes, are lost from it. A missing directory is created.
         /// </summary>
         public static void SavePerUserConfig()
         {
+            if (!ZlpIOHelper.DirectoryExists(PerUserStorage))
+            {
+                ZlpIOHelper.CreateDirectory(PerUserStorage);
+            }
+
             var perUserConfig = Path.Combine(PerUserStorage, "snapshot.config");
             var document = new XDocument();
             document.Add(new XElement("configuration"));
@@ -457,10 +462,11 @@ namespace BusinessLayer.Common.Configurations
             {
                 return;
             }
-            var q = new ManagementObjectSearcher(wmi.Select);
+            using var q = new ManagementObjectSearcher(wmi.Select);
+            using var results = q.Get();
             // Results without a Name are skipped because Name is the key used for selection
             // matching.
-            IEnumerable<ScannedItem> queryCollection = q.Get().Cast<ManagementObject>().Where(ld => ld["Name"] != null).Select(ld => new ScannedItem
+            IEnumerable<ScannedItem> queryCollection = results.Cast<ManagementObject>().Where(ld => ld["Name"] != null).Select(ld => new ScannedItem
             {
                 Name = ld["Name"].ToString(),
                 Description = ld["Description"] == null ? String.Empty : ld["Description"].ToString(),
@@ -771,10 +777,9 @@ namespace BusinessLayer.Common.Configurations
                     {
                         inclusion = true;
                     }
-                    // With the flags swapped, this reduces to "an inclusion pattern matched": the
-                    // exclusion patterns never change the result. For example, a name matching
-                    // both kinds gives true, and one matching neither gives false.
-                    if ((inclusion & exclusion) || (!inclusion & exclusion))
+                    // With the flags swapped, this reads "an inclusion pattern matched and no
+                    // exclusion pattern did". For example, a name matching both kinds gives false.
+                    if (!inclusion & exclusion)
                     {
                         isMatch = true;
                     }
@@ -808,7 +813,7 @@ namespace BusinessLayer.Common.Configurations
                     {
                         inclusion = true;
                     }
-                    if ((inclusion & exclusion) || (!inclusion & exclusion))
+                    if (!inclusion & exclusion)
                     {
                         isMatch = true;
                     }
@@ -839,7 +844,7 @@ namespace BusinessLayer.Common.Configurations
                     {
                         inclusion = true;
                     }
-                    if ((inclusion & exclusion) || (!inclusion & exclusion))
+                    if (!inclusion & exclusion)
                     {
                         isMatch = true;
                     }
@@ -852,8 +857,7 @@ namespace BusinessLayer.Common.Configurations
         private static void LoadPerUserConfig(string path)
         {
             // On first run, with no per-user file, the default selection (everything selected) is
-            // built and written out at once. That write needs the per-user storage directory to
-            // exist, because SavePerUserConfig does not create it.
+            // built and written out at once, creating the per-user storage directory.
             if (!ZlpIOHelper.FileExists(path))
             {
                 LoadScannedResourceList((XDocument)null);
@@ -963,6 +967,7 @@ namespace BusinessLayer.Common.Configurations
                         AppSettingRegExp.Add(regExpData);
                     }
                 }
+                ReloadAppSettingsRegExps();
             }
 
             LoadScannedResourceList(perUserConfig);
@@ -1115,9 +1120,8 @@ namespace BusinessLayer.Common.Configurations
                     }
                 }
             }
-            // AppSettingsRegExps is rebuilt here from the global patterns only. LoadPerUserConfig
-            // later replaces AppSettingRegExp but does not rebuild AppSettingsRegExps, so per-user
-            // app-setting patterns take effect only after another call to this method.
+            // AppSettingsRegExps is rebuilt here from the global patterns; LoadPerUserConfig
+            // rebuilds it again when the per-user file replaces AppSettingRegExp.
             ReloadAppSettingsRegExps();
 
             CodePageList = new Dictionary<int, string>();

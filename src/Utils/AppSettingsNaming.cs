@@ -19,7 +19,7 @@ namespace BusinessLayer.Common.Utils
         /// </summary>
         private static readonly Regex reId = new Regex(@"^[_a-zA-Z][_a-zA-Z\.\d]*$");
         private static readonly Regex _reFirstLetter = new Regex(@"^[_a-zA-Z]");
-        private static readonly Regex _reNextLetter = new Regex(@"[a-zA-Z\.\d]");
+        private static readonly Regex _reNextLetter = new Regex(@"[_a-zA-Z\.\d]");
 
         #endregion
 
@@ -58,11 +58,11 @@ namespace BusinessLayer.Common.Utils
             var resultName = oldName;
 
             // Example: "APP_FOO_PATH" with old name "Foo", new name "Bar" and prefixLength 4 gives
-            // "APP_BAR_PATH". An empty old name inserts the new name after the prefix.
-            if (oldName.IndexOf(oldProductName) == prefixLength || String.IsNullOrEmpty(oldProductName))
+            // "APP_BAR_PATH". An empty or null old name inserts the new name after the prefix.
+            if (String.IsNullOrEmpty(oldProductName) || oldName.IndexOf(oldProductName) == prefixLength)
             {
                 var prefix = oldName.Substring(0, prefixLength);
-                var ind = prefix.Length + oldProductName.Length;
+                var ind = prefix.Length + (oldProductName?.Length ?? 0);
                 var postfix = string.Empty;
                 if (ind < oldName.Length)
                 {
@@ -82,7 +82,7 @@ namespace BusinessLayer.Common.Utils
 
         /// <summary>
         /// Swaps a leading oldPrefix for newPrefix. The name comes back untouched if it does not
-        /// start with the normalized old prefix. An empty old prefix only prepends.
+        /// start with the normalized old prefix. An empty or null old prefix only prepends.
         /// </summary>
         public static string ChangeNamePrefix(string name, string newPrefix, string oldPrefix)
         {
@@ -95,7 +95,7 @@ namespace BusinessLayer.Common.Utils
                 }
             }
 
-            var resultName = newPrefix.ToUpper() + name.Substring(oldPrefix.Length);
+            var resultName = newPrefix.ToUpper() + name.Substring(oldPrefix?.Length ?? 0);
 
             if (resultName.Length > 72)
             {

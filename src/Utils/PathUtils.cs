@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using ZetaLongPaths;
 
@@ -40,9 +41,14 @@ namespace BusinessLayer.Common.Utils
                     Environment.CurrentDirectory = defaultRoot;                    
                 }
 
-                path = ZlpPathHelper.GetFullPath(path);
-
-                Environment.CurrentDirectory = oldEnvironmentDirectory;
+                try
+                {
+                    path = ZlpPathHelper.GetFullPath(path);
+                }
+                finally
+                {
+                    Environment.CurrentDirectory = oldEnvironmentDirectory;
+                }
             }
             
             return path;
@@ -97,10 +103,11 @@ namespace BusinessLayer.Common.Utils
                 }
             }
 
-            // Every segment of path matched, so both point to the same place.
+            // Every segment of path matched: both point to the same place, or path is a parent of
+            // basePath and only the steps up remain.
             if (i == pathPartsLength)
             {
-                return ".";
+                return i == basePathPartsLength ? "." : String.Join(@"\", Enumerable.Repeat("..", basePathPartsLength - i));
             }
 
             var sb = new StringBuilder();

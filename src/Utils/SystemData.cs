@@ -170,8 +170,8 @@ namespace BusinessLayer.Common.Utils
             var wqles = SnapshotConfiguration.WmiSelects.Where(wql => wql.Name.CompareTo("WQLOperatingSystem") == 0);
             if (wqles.Count() > 0)
             {
-                var searcher = new ManagementObjectSearcher(wqles.FirstOrDefault().Select);
-                var managementObjects = searcher.Get();
+                using var searcher = new ManagementObjectSearcher(wqles.FirstOrDefault().Select);
+                using var managementObjects = searcher.Get();
                 foreach (ManagementObject managementObject in managementObjects)
                 {
                     if (managementObject["Version"] != null)
@@ -188,9 +188,9 @@ namespace BusinessLayer.Common.Utils
             wqles = SnapshotConfiguration.WmiSelects.Where(wql => wql.Name.CompareTo("WQLComputerSystem") == 0);
             if (wqles.Count() > 0)
             {
-                var searcher =
+                using var searcher =
                     new ManagementObjectSearcher(wqles.FirstOrDefault().Select);
-                var managementObjects = searcher.Get();
+                using var managementObjects = searcher.Get();
                 foreach (var managementObject in managementObjects)
                 {
                     var systemType = managementObject["SystemType"];

@@ -183,7 +183,7 @@ namespace BusinessLayer.Common.Utils
                 }
             }
 
-            DestroyIcon(fileInfo.IiIcon);
+            DestroyIcon(iconHandle);
             return true;
         }
 

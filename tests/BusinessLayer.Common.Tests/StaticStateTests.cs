@@ -50,11 +50,13 @@ namespace BusinessLayer.Common.Tests
         {
             Assert.True(SnapshotConfiguration.CheckFileRegExp("ini", "app.ini", ".ini"));
             Assert.True(SnapshotConfiguration.CheckFileRegExp("ini", "settings.dat", ".dat"));
+            Assert.False(SnapshotConfiguration.CheckFileRegExp("ini", "settings.old", ".old"));
             Assert.False(SnapshotConfiguration.CheckFileRegExp("ini", ".ini", ".txt"));
             Assert.False(SnapshotConfiguration.CheckFileRegExp("ini", "readme", ".txt"));
             Assert.True(SnapshotConfiguration.CheckFileRegExp("appended", "trace.LOG", ".LOG"));
             Assert.True(SnapshotConfiguration.CheckFileRegExp("binary", "app.dll", ".dll"));
             Assert.False(SnapshotConfiguration.CheckFileRegExp("binary", "app.txt", ".txt"));
+            Assert.False(SnapshotConfiguration.CheckFileRegExp("binary", "setup.exe", ".exe"));
             Assert.False(SnapshotConfiguration.CheckFileRegExp("text", "app.ini", ".ini"));
         }
 

@@ -22,7 +22,7 @@ namespace BusinessLayer.Common.Tests
             Assert.Equal(72, AppSettingsNaming.CreateName(string.Empty, new string('A', 70), "B").Length);
             Assert.Equal("APP_CAF__PATH", AppSettingsNaming.CreateName("APP_", "Café", "Path"));
             Assert.Equal("_1A_B", AppSettingsNaming.CreateName(string.Empty, "1a", "b"));
-            Assert.Equal("id", AppSettingsNaming.CreateName(string.Empty, "é", string.Empty));
+            Assert.Equal("id", AppSettingsNaming.ParseProductName("é"));
         }
 
         [Fact]
@@ -32,6 +32,8 @@ namespace BusinessLayer.Common.Tests
             Assert.Equal("APP_X_FOO", AppSettingsNaming.CreateNameFromOldName("APP_X_FOO", "Bar", "Foo", 4));
             Assert.Equal("NEW_FOO", AppSettingsNaming.ChangeNamePrefix("APP_FOO", "new_", "app_"));
             Assert.Equal("X_FOO", AppSettingsNaming.ChangeNamePrefix("X_FOO", "NEW_", "APP_"));
+            Assert.Equal("APP_BARFOO", AppSettingsNaming.CreateNameFromOldName("APP_FOO", "Bar", null, 4));
+            Assert.Equal("NEW_FOO", AppSettingsNaming.ChangeNamePrefix("FOO", "new_", null));
         }
     }
 
@@ -49,6 +51,7 @@ namespace BusinessLayer.Common.Tests
         public void GetRelativePathEdgeCases()
         {
             Assert.Equal(".", PathUtils.GetRelativePath($"{Sep}a{Sep}b", $"{Sep}a{Sep}b"));
+            Assert.Equal(@"..\..", PathUtils.GetRelativePath($"{Sep}a", $"{Sep}a{Sep}b{Sep}c"));
             Assert.Equal($"a{Sep}b", PathUtils.GetRelativePath($"a{Sep}b", $"{Sep}a"));
             Assert.Throws<ArgumentNullException>(() => PathUtils.GetRelativePath(string.Empty, $"{Sep}a"));
         }
