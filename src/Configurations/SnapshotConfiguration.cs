@@ -167,10 +167,9 @@ namespace BusinessLayer.Common.Configurations
             var isMatch = false;
             var inclusion = false;
             var exclusion = false;
-            // Inclusion patterns set the flag named exclusion and exclusion patterns set the flag
-            // named inclusion. The result is true only when an inclusion pattern matches and no
-            // exclusion pattern does; for example, with a value matching only an inclusion pattern
-            // it returns true, and if an exclusion pattern also matches it returns false.
+            // The result is true only when an inclusion pattern matches and no exclusion pattern
+            // does; for example, with a value matching only an inclusion pattern it returns true,
+            // and if an exclusion pattern also matches it returns false.
             var inclusionExps = AppSettingsRegExps.Where(exps => exps.Incl == ActionType.Inclusion && exps.AppliedTo == applyTo);
             foreach (var exp in inclusionExps)
             {
@@ -178,7 +177,7 @@ namespace BusinessLayer.Common.Configurations
                 // IgnoreCase, so this does not change which patterns match.
                 if (exp.RegExp.Match(value.ToLower()).Success)
                 {
-                    exclusion = true;
+                    inclusion = true;
                     break;
                 }
             }
@@ -187,11 +186,11 @@ namespace BusinessLayer.Common.Configurations
             {
                 if (exp.RegExp.Match(value.ToLower()).Success)
                 {
-                    inclusion = true;
+                    exclusion = true;
                     break;
                 }
             }
-            if (!inclusion && exclusion)
+            if (inclusion && !exclusion)
             {
                 isMatch = true;
             }
@@ -763,7 +762,7 @@ namespace BusinessLayer.Common.Configurations
                             .Select(e => e.regexp.Match((e.file.AppliedTo.CompareTo("FileName") == 0 ? fileName : fileExt).ToLower()).Success)
                             .Any(reg => reg))
                     {
-                        exclusion = true;
+                        inclusion = true;
                     }
                     if (IniFileRegExps
                             .Where(exps => !exps.IsInclusion && !exps.AppliedTo.StartsWith("Content"))
@@ -775,11 +774,11 @@ namespace BusinessLayer.Common.Configurations
                             .Select(e => e.regexp.Match((e.file.AppliedTo.CompareTo("FileName") == 0 ? fileName : fileExt).ToLower()).Success)
                             .Any(reg => reg))
                     {
-                        inclusion = true;
+                        exclusion = true;
                     }
-                    // With the flags swapped, this reads "an inclusion pattern matched and no
-                    // exclusion pattern did". For example, a name matching both kinds gives false.
-                    if (!inclusion & exclusion)
+                    // True when an inclusion pattern matched and no exclusion pattern did. For
+                    // example, a name matching both kinds gives false.
+                    if (inclusion & !exclusion)
                     {
                         isMatch = true;
                     }
@@ -799,7 +798,7 @@ namespace BusinessLayer.Common.Configurations
                             .Select(e => e.regexp.Match((e.file.AppliedTo.CompareTo("FileName") == 0 ? fileName : fileExt).ToLower()).Success)
                             .Any(reg => reg))
                     {
-                        exclusion = true;
+                        inclusion = true;
                     }
                     if (AppendedFileRegExps
                             .Where(exps => !exps.IsInclusion)
@@ -811,9 +810,9 @@ namespace BusinessLayer.Common.Configurations
                             .Select(e => e.regexp.Match((e.file.AppliedTo.CompareTo("FileName") == 0 ? fileName : fileExt).ToLower()).Success)
                             .Any(reg => reg))
                     {
-                        inclusion = true;
+                        exclusion = true;
                     }
-                    if (!inclusion & exclusion)
+                    if (inclusion & !exclusion)
                     {
                         isMatch = true;
                     }
@@ -830,7 +829,7 @@ namespace BusinessLayer.Common.Configurations
                             .Select(e => e.regexp.Match((e.file.AppliedTo.CompareTo("FileName") == 0 ? fileName : fileExt).ToLower()).Success)
                             .Any(reg => reg))
                     {
-                        exclusion = true;
+                        inclusion = true;
                     }
                     if (BinaryFileRegExps
                             .Where(exps => !exps.IsInclusion)
@@ -842,9 +841,9 @@ namespace BusinessLayer.Common.Configurations
                             .Select(e => e.regexp.Match((e.file.AppliedTo.CompareTo("FileName") == 0 ? fileName : fileExt).ToLower()).Success)
                             .Any(reg => reg))
                     {
-                        inclusion = true;
+                        exclusion = true;
                     }
-                    if (!inclusion & exclusion)
+                    if (inclusion & !exclusion)
                     {
                         isMatch = true;
                     }
