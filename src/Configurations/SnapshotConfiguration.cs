@@ -17,7 +17,7 @@ namespace BusinessLayer.Common.Configurations
 {
     public static class SnapshotConfiguration
     {
-        private const uint DefaultMaxIniFilesize = 0xFFFF;
+        private const uint DefaultMaxIniFileSize = 0xFFFF;
         private const uint DefaultMaxRegStringVal = 2048;
 
         private static XElement _configRoot;
@@ -206,7 +206,7 @@ namespace BusinessLayer.Common.Configurations
             }
 
             var perUserConfig = Path.Combine(PerUserStorage, "snapshot.config");
-            var xmlDocument = new XmlDocument {};
+            var xmlDocument = new XmlDocument();
             xmlDocument.Load(perUserConfig);
             xmlDocument.GetElementsByTagName("SnapShotFolder")[0].InnerText = SnapShotFolderSysTracer;
             xmlDocument.GetElementsByTagName("MsiShortcutFolder")[0].InnerText = MsiShortcutFolder;
@@ -227,8 +227,7 @@ namespace BusinessLayer.Common.Configurations
             regExpNode.RemoveAll();
             foreach (var regexp in IniFileRegExps)
             {
-                XmlElement element;
-                element = xmlDocument.CreateElement("file");
+                var element = xmlDocument.CreateElement("file");
                 element.SetAttribute("type", "ini");
                 element.SetAttribute("incl", regexp.IsInclusion.ToString(CultureInfo.InvariantCulture));
                 element.SetAttribute("apply", regexp.AppliedTo);
@@ -238,8 +237,7 @@ namespace BusinessLayer.Common.Configurations
             }
             foreach (var regexp in AppendedFileRegExps)
             {
-                XmlElement element;
-                element = xmlDocument.CreateElement("file");
+                var element = xmlDocument.CreateElement("file");
                 element.SetAttribute("type", "appended");
                 element.SetAttribute("incl", regexp.IsInclusion.ToString(CultureInfo.InvariantCulture));
                 element.SetAttribute("apply", regexp.AppliedTo);
@@ -249,8 +247,7 @@ namespace BusinessLayer.Common.Configurations
             }
             foreach (var regexp in BinaryFileRegExps)
             {
-                XmlElement element;
-                element = xmlDocument.CreateElement("file");
+                var element = xmlDocument.CreateElement("file");
                 element.SetAttribute("type", "binary");
                 element.SetAttribute("incl", regexp.IsInclusion.ToString(CultureInfo.InvariantCulture));
                 element.SetAttribute("apply", regexp.AppliedTo);
@@ -285,25 +282,25 @@ namespace BusinessLayer.Common.Configurations
             }
 
             //snapshot folder
-            var folderElement = new XElement("SnapShotFolder") { Value = SnapShotFolderSysTracer };
-            document.Root.Add(folderElement);
+            var element = new XElement("SnapShotFolder") { Value = SnapShotFolderSysTracer };
+            document.Root.Add(element);
 
             //monitoring msi
-            folderElement = new XElement("MonitoringMsi") { Value = MonitoringMsi.ToString(CultureInfo.InvariantCulture) };
-            document.Root.Add(folderElement);
+            element = new XElement("MonitoringMsi") { Value = MonitoringMsi.ToString(CultureInfo.InvariantCulture) };
+            document.Root.Add(element);
 
             //ini size
-            folderElement = new XElement("MaxIniFileSize");
-            folderElement.Value = MaxIniFileSize.ToString(CultureInfo.InvariantCulture);
-            document.Root.Add(folderElement);
+            element = new XElement("MaxIniFileSize");
+            element.Value = MaxIniFileSize.ToString(CultureInfo.InvariantCulture);
+            document.Root.Add(element);
 
             //reg str size
-            folderElement = new XElement("MaxRegStringVal");
-            folderElement.Value = MaxRegStringVal.ToString(CultureInfo.InvariantCulture);
-            document.Root.Add(folderElement);
+            element = new XElement("MaxRegStringVal");
+            element.Value = MaxRegStringVal.ToString(CultureInfo.InvariantCulture);
+            document.Root.Add(element);
 
             //regExps
-            folderElement = new XElement("FilesRegExp");
+            element = new XElement("FilesRegExp");
             foreach (var regexp in IniFileRegExps)
             {
                 var nextElement = new XElement("file");
@@ -312,12 +309,12 @@ namespace BusinessLayer.Common.Configurations
                 nextElement.SetAttributeValue("apply", regexp.AppliedTo);
                 nextElement.SetAttributeValue("value", regexp.Value);
                 nextElement.SetAttributeValue("description", regexp.Description ?? string.Empty);
-                folderElement.Add(nextElement);
+                element.Add(nextElement);
             }
-            document.Root.Add(folderElement);
+            document.Root.Add(element);
 
             //appsettings regexps
-            folderElement = new XElement("AppSettingsRegExp");
+            element = new XElement("AppSettingsRegExp");
             foreach (var regexp in AppSettingRegExp)
             {
                 var nextElement = new XElement("AppSetting");
@@ -326,37 +323,37 @@ namespace BusinessLayer.Common.Configurations
                 nextElement.SetAttributeValue("AppliedTo", regexp.AppliedTo);
                 nextElement.SetAttributeValue("RegExp", regexp.Value);
                 nextElement.SetAttributeValue("Description", regexp.Description ?? string.Empty);
-                folderElement.Add(nextElement);
+                element.Add(nextElement);
             }
-            document.Root.Add(folderElement);
+            document.Root.Add(element);
 
             //scanned items
-            folderElement = new XElement("ScannedResources");
+            element = new XElement("ScannedResources");
             // "*" means every root is selected; otherwise the selected names are joined with
             // spaces. The load side splits on spaces and tabs and compares names exactly.
             if (RegistryRoots.Any(item => !item.IsSelected))
             {
                 var subSelected = RegistryRoots.Where(root => root.IsSelected).Select(root => root.Name);
-                folderElement.SetAttributeValue("registry", String.Join(" ", subSelected));
+                element.SetAttributeValue("registry", String.Join(" ", subSelected));
             }
             else
             {
-                folderElement.SetAttributeValue("registry", "*");
+                element.SetAttributeValue("registry", "*");
             }
             if (LocalDrives.Any(item => !item.IsSelected))
             {
                 var subSelected = LocalDrives.Where(drive => drive.IsSelected).Select(drive => drive.Name);
-                folderElement.SetAttributeValue("localdrives", String.Join(" ", subSelected));
+                element.SetAttributeValue("localdrives", String.Join(" ", subSelected));
             }
             else
             {
-                folderElement.SetAttributeValue("localdrives", "*");
+                element.SetAttributeValue("localdrives", "*");
             }
             // Written as bools; the loader treats anything but "false" as selected.
-            folderElement.SetAttributeValue("permissions", PermissionsSnapshot.IsSelected);
-            folderElement.SetAttributeValue("services", ServicesSnapshot.IsSelected);
-            folderElement.SetAttributeValue("devices", DevicesSnapshot.IsSelected);
-            document.Root.Add(folderElement);
+            element.SetAttributeValue("permissions", PermissionsSnapshot.IsSelected);
+            element.SetAttributeValue("services", ServicesSnapshot.IsSelected);
+            element.SetAttributeValue("devices", DevicesSnapshot.IsSelected);
+            document.Root.Add(element);
 
             //save file
             document.Save(perUserConfig);
@@ -397,8 +394,8 @@ namespace BusinessLayer.Common.Configurations
                 }
                 else
                 {
-                    var subSectedKeys = RegistryRoots.Where(key => key.IsSelected).Select(key => key.Name);
-                    toSave.SetAttribute("registry", String.Join(" ", subSectedKeys));
+                    var selectedKeys = RegistryRoots.Where(key => key.IsSelected).Select(key => key.Name);
+                    toSave.SetAttribute("registry", String.Join(" ", selectedKeys));
                 }
 
                 if (LocalDrives.All(item => item.IsSelected))
@@ -407,8 +404,8 @@ namespace BusinessLayer.Common.Configurations
                 }
                 else
                 {
-                    var subSectedDrives = LocalDrives.Where(drive => drive.IsSelected).Select(drive => drive.Name);
-                    toSave.SetAttribute("localdrives", String.Join(" ", subSectedDrives));
+                    var selectedDrives = LocalDrives.Where(drive => drive.IsSelected).Select(drive => drive.Name);
+                    toSave.SetAttribute("localdrives", String.Join(" ", selectedDrives));
                 }
             }
             toSave.SetAttribute("permissions", PermissionsSnapshot.IsSelected.ToString(CultureInfo.InvariantCulture));
@@ -461,8 +458,8 @@ namespace BusinessLayer.Common.Configurations
             {
                 return;
             }
-            using var q = new ManagementObjectSearcher(wmi.Select);
-            using var results = q.Get();
+            using var searcher = new ManagementObjectSearcher(wmi.Select);
+            using var results = searcher.Get();
             // Results without a Name are skipped because Name is the key used for selection
             // matching.
             IEnumerable<ScannedItem> queryCollection = results.Cast<ManagementObject>().Where(ld => ld["Name"] != null).Select(ld => new ScannedItem
@@ -889,15 +886,15 @@ namespace BusinessLayer.Common.Configurations
                 MonitoringMsi = tmpVal;
             }
 
-            var optionalNode = perUserConfig.Root.Element("MaxIniFileSize");
+            var maxIniFileSizeNode = perUserConfig.Root.Element("MaxIniFileSize");
             uint result;
-            if (optionalNode != null && !String.IsNullOrEmpty(optionalNode.Value) && UInt32.TryParse(optionalNode.Value, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out result))
+            if (maxIniFileSizeNode != null && !String.IsNullOrEmpty(maxIniFileSizeNode.Value) && UInt32.TryParse(maxIniFileSizeNode.Value, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out result))
             {
                 MaxIniFileSize = result;
             }
 
-            var optionalNode1 = perUserConfig.Root.Element("MaxRegStringVal");
-            if (optionalNode1 != null && !String.IsNullOrEmpty(optionalNode1.Value) && UInt32.TryParse(optionalNode1.Value, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out result))
+            var maxRegStringValNode = perUserConfig.Root.Element("MaxRegStringVal");
+            if (maxRegStringValNode != null && !String.IsNullOrEmpty(maxRegStringValNode.Value) && UInt32.TryParse(maxRegStringValNode.Value, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out result))
             {
                 MaxRegStringVal = result;
             }
@@ -1018,16 +1015,16 @@ namespace BusinessLayer.Common.Configurations
             SnapShotFolder = SnapShotFolderSysTracer + "\\" + SetupCaptureFolderName;
             ZlpIOHelper.CreateDirectory(SnapShotFolder);
 
-            var node1 = doc.Root.Element("MsiShortcutFolder");
-            MsiShortcutFolder = PathUtils.NormilizePath(node1 != null ? node1.Value : String.Empty, @"AdditionalTools\msiShortcut", AppDomain.CurrentDomain.BaseDirectory);
+            var msiShortcutFolderNode = doc.Root.Element("MsiShortcutFolder");
+            MsiShortcutFolder = PathUtils.NormilizePath(msiShortcutFolderNode != null ? msiShortcutFolderNode.Value : String.Empty, @"AdditionalTools\msiShortcut", AppDomain.CurrentDomain.BaseDirectory);
 
-            var node2 = doc.Root.Element("MaxIniFileSize");
+            var maxIniFileSizeNode = doc.Root.Element("MaxIniFileSize");
             uint tmpVal;
             // A missing or unparsable value falls back to the defaults; 0xFFFF is 65535.
-            MaxIniFileSize = node2 != null && uint.TryParse(node2.Value, out tmpVal) ? tmpVal : DefaultMaxIniFilesize;
+            MaxIniFileSize = maxIniFileSizeNode != null && uint.TryParse(maxIniFileSizeNode.Value, out tmpVal) ? tmpVal : DefaultMaxIniFileSize;
 
-            var node3 = doc.Root.Element("MaxRegStringVal");
-            MaxRegStringVal = node3 != null && uint.TryParse(node3.Value, out tmpVal) ? tmpVal : DefaultMaxRegStringVal;
+            var maxRegStringValNode = doc.Root.Element("MaxRegStringVal");
+            MaxRegStringVal = maxRegStringValNode != null && uint.TryParse(maxRegStringValNode.Value, out tmpVal) ? tmpVal : DefaultMaxRegStringVal;
 
             IniFileRegExps = new List<RegExpData>();
             AppendedFileRegExps = new List<RegExpData>();
@@ -1057,23 +1054,23 @@ namespace BusinessLayer.Common.Configurations
                         // bool.Parse throws on anything other than "true" or "false" ignoring
                         // case, which aborts loading and so fails the static constructor.
                         var incl = (attrForIncl != null && !String.IsNullOrEmpty(attrForIncl.Value)) ? bool.Parse(attrForIncl.Value) : false;
-                        var appl = (attrApply != null && !String.IsNullOrEmpty(attrApply.Value)) ? attrApply.Value : String.Empty;
-                        var valu = (attrValue != null && !String.IsNullOrEmpty(attrValue.Value)) ? attrValue.Value : String.Empty;
-                        var desr = (attrDescription != null && !String.IsNullOrEmpty(attrDescription.Value)) ? attrDescription.Value : String.Empty;
+                        var apply = (attrApply != null && !String.IsNullOrEmpty(attrApply.Value)) ? attrApply.Value : String.Empty;
+                        var value = (attrValue != null && !String.IsNullOrEmpty(attrValue.Value)) ? attrValue.Value : String.Empty;
+                        var description = (attrDescription != null && !String.IsNullOrEmpty(attrDescription.Value)) ? attrDescription.Value : String.Empty;
 
                         // Unknown type values are ignored. The comparison is culture-sensitive and
                         // case-sensitive, so "INI" is not recognized.
                         if (type.Value.CompareTo("ini") == 0)
                         {
-                            IniFileRegExps.Add(new RegExpData(incl, appl, valu, desr));
+                            IniFileRegExps.Add(new RegExpData(incl, apply, value, description));
                         }
                         else if (type.Value.CompareTo("appended") == 0)
                         {
-                            AppendedFileRegExps.Add(new RegExpData(incl, appl, valu, desr));
+                            AppendedFileRegExps.Add(new RegExpData(incl, apply, value, description));
                         }
                         else if (type.Value.CompareTo("binary") == 0)
                         {
-                            BinaryFileRegExps.Add(new RegExpData(incl, appl, valu, desr));
+                            BinaryFileRegExps.Add(new RegExpData(incl, apply, value, description));
                         }
                     }
                 }
@@ -1107,10 +1104,10 @@ namespace BusinessLayer.Common.Configurations
                 WmiSelects.Add(new WmiSelect(wql.Attribute("name").Value, wql.Attribute("select").Value));
             }
 
-            var AppSettingsRegExpNode = doc.Root.Element("AppSettingsRegExp");
-            if (AppSettingsRegExpNode != null && AppSettingsRegExpNode.HasElements)
+            var appSettingsRegExpNode = doc.Root.Element("AppSettingsRegExp");
+            if (appSettingsRegExpNode != null && appSettingsRegExpNode.HasElements)
             {
-                foreach (var appSettingNode in AppSettingsRegExpNode.Elements("AppSetting"))
+                foreach (var appSettingNode in appSettingsRegExpNode.Elements("AppSetting"))
                 {
                     var regExpData = LoadRegExpDataFromXml(appSettingNode);
                     if (regExpData != null)
@@ -1124,10 +1121,10 @@ namespace BusinessLayer.Common.Configurations
             ReloadAppSettingsRegExps();
 
             CodePageList = new Dictionary<int, string>();
-            var optionalNode = doc.Root.Element("CodePageList");
-            if (optionalNode != null && optionalNode.HasElements)
+            var codePageListNode = doc.Root.Element("CodePageList");
+            if (codePageListNode != null && codePageListNode.HasElements)
             {
-                foreach (var element in optionalNode.Elements("CodePage"))
+                foreach (var element in codePageListNode.Elements("CodePage"))
                 {
                     var attrCodePageInt = element.Attribute("Id");
                     int codePage;
@@ -1214,8 +1211,7 @@ namespace BusinessLayer.Common.Configurations
             var applied = appliedToAttr != null && !String.IsNullOrEmpty(appliedToAttr.Value) ? appliedToAttr.Value : String.Empty;
             var regExpValue = regExpAttr != null && !String.IsNullOrEmpty(regExpAttr.Value) ? regExpAttr.Value : String.Empty;
             var description = descriptionAttr != null && !String.IsNullOrEmpty(descriptionAttr.Value) ? descriptionAttr.Value : String.Empty;
-            var regExpData = new RegExpData(incl, applied, regExpValue, description);
-            return regExpData;
+            return new RegExpData(incl, applied, regExpValue, description);
         }
 
         #endregion
