@@ -17,7 +17,7 @@ namespace BusinessLayer.Common.Utils
         /// A valid id starts with a letter or underscore, followed only by letters, digits, dots or
         /// underscores.
         /// </summary>
-        private static readonly Regex reId = new Regex(@"^[_a-zA-Z][_a-zA-Z\.\d]*$");
+        private static readonly Regex _reId = new Regex(@"^[_a-zA-Z][_a-zA-Z\.\d]*$");
         private static readonly Regex _reFirstLetter = new Regex(@"^[_a-zA-Z]");
         private static readonly Regex _reNextLetter = new Regex(@"[_a-zA-Z\.\d]");
 
@@ -123,14 +123,13 @@ namespace BusinessLayer.Common.Utils
             var newId = id;
             if (newId != null)
             {
-                var e = System.Text.Encoding.ASCII;
-                var bytes = e.GetBytes(newId);
-                newId = e.GetString(bytes);
+                var encoding = System.Text.Encoding.ASCII;
+                var bytes = encoding.GetBytes(newId);
+                newId = encoding.GetString(bytes);
 
-                if (!reId.Match(newId).Success)
+                if (!_reId.Match(newId).Success)
                 {
-                    var goodName = Normalize(newId, "id");
-                    newId = goodName;
+                    newId = Normalize(newId, "id");
                 }
             }
 
@@ -162,13 +161,13 @@ namespace BusinessLayer.Common.Utils
                 sb.Append(newch);
             }
 
-            var mustBeBad = sb.Length - 2;
-            if (mustBeBad < 0)
+            var maxBadCount = sb.Length - 2;
+            if (maxBadCount < 0)
             {
-                mustBeBad = 0;
+                maxBadCount = 0;
             }
 
-            if (badCount > mustBeBad)
+            if (badCount > maxBadCount)
             {
                 return defaultId;
             }

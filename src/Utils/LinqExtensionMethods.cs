@@ -10,9 +10,9 @@ namespace BusinessLayer.Common.Utils
         /// </summary>
         public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
         {
-            foreach (T local in source)
+            foreach (T item in source)
             {                
-                action(local);
+                action(item);
             }
         }
     }

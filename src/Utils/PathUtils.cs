@@ -90,12 +90,12 @@ namespace BusinessLayer.Common.Utils
             var basePathParts = basePath.Split(dirSeparator);
             var pathPartsLength = pathParts.Length;
             var basePathPartsLength = basePathParts.Length;
-            var equClip = pathPartsLength > basePathPartsLength
+            var commonPartsLength = pathPartsLength > basePathPartsLength
                 ? basePathPartsLength
                 : pathPartsLength;
 
             int i = 0;
-            for (i = 0; i < equClip; i++)
+            for (i = 0; i < commonPartsLength; i++)
             {
                 if (!pathParts[i].Equals(basePathParts[i]))
                 {
@@ -136,8 +136,8 @@ namespace BusinessLayer.Common.Utils
         {
             // Only these characters are escaped. Any other regex metacharacters pass through
             // unchanged.
-            var symbs = new[] { '\\', '.', '$', '[', ']', '{', '}' };
-            int pos = path.IndexOfAny(symbs);
+            var symbols = new[] { '\\', '.', '$', '[', ']', '{', '}' };
+            int pos = path.IndexOfAny(symbols);
             while (pos != -1)
             {
                 path = path.Insert(pos, @"\");
@@ -148,7 +148,7 @@ namespace BusinessLayer.Common.Utils
                     break;
                 }
 
-                pos = path.IndexOfAny(symbs, pos);
+                pos = path.IndexOfAny(symbols, pos);
             }
 
             return path;

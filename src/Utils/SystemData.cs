@@ -167,10 +167,10 @@ namespace BusinessLayer.Common.Utils
         {
             // Takes the WQL text from the SnapshotConfiguration entry named "WQLOperatingSystem".
             // Without that entry, OsVersion is 6. With several results, the last one wins.
-            var wqles = SnapshotConfiguration.WmiSelects.Where(wql => wql.Name.CompareTo("WQLOperatingSystem") == 0);
-            if (wqles.Count() > 0)
+            var wqls = SnapshotConfiguration.WmiSelects.Where(wql => wql.Name.CompareTo("WQLOperatingSystem") == 0);
+            if (wqls.Count() > 0)
             {
-                using var searcher = new ManagementObjectSearcher(wqles.FirstOrDefault().Select);
+                using var searcher = new ManagementObjectSearcher(wqls.FirstOrDefault().Select);
                 using var managementObjects = searcher.Get();
                 foreach (ManagementObject managementObject in managementObjects)
                 {
@@ -185,11 +185,11 @@ namespace BusinessLayer.Common.Utils
                 OsVersion = 6;
             }
 
-            wqles = SnapshotConfiguration.WmiSelects.Where(wql => wql.Name.CompareTo("WQLComputerSystem") == 0);
-            if (wqles.Count() > 0)
+            wqls = SnapshotConfiguration.WmiSelects.Where(wql => wql.Name.CompareTo("WQLComputerSystem") == 0);
+            if (wqls.Count() > 0)
             {
                 using var searcher =
-                    new ManagementObjectSearcher(wqles.FirstOrDefault().Select);
+                    new ManagementObjectSearcher(wqls.FirstOrDefault().Select);
                 using var managementObjects = searcher.Get();
                 foreach (var managementObject in managementObjects)
                 {

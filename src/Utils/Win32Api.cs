@@ -16,7 +16,7 @@ namespace BusinessLayer.Common.Utils
     /// </summary>
     public class Win32Api
     {
-        #region Private Structures
+        #region Structures
 
         /// <summary>
         /// Passed by ref to SHGetFileInfo. The field order and the fixed string sizes of 260 and 80
@@ -63,7 +63,7 @@ namespace BusinessLayer.Common.Utils
 
         #endregion
 
-        #region Private Fields
+        #region Constants
 
         /// <summary>
         /// With this flag, SHGetFileInfo returns the system image list handle and fills in the icon
@@ -74,7 +74,7 @@ namespace BusinessLayer.Common.Utils
 
         #endregion
 
-        #region Private Methods                                
+        #region Native Methods
 
         [DllImport("user32.dll")]
         public static extern bool DestroyIcon(IntPtr hIcon);
@@ -154,10 +154,9 @@ namespace BusinessLayer.Common.Utils
             }
 
             var fileInfo = new ShFileInfo();
-            const uint flags = ShgfiSysiconindex;
             var iconSize = (uint)Marshal.SizeOf(fileInfo);
             var iconListHandle = SHGetFileInfo(pSFullPathToLnkFile,
-                                    0, ref fileInfo, iconSize, flags);
+                                    0, ref fileInfo, iconSize, ShgfiSysiconindex);
 
             // IiIcon holds the icon's index in the system image list returned above.
             var iconHandle = ImageList_GetIcon(iconListHandle,
@@ -167,8 +166,8 @@ namespace BusinessLayer.Common.Utils
                 return false;
             }
 
-            var icn = Icon.FromHandle(iconHandle);
-            if (icn != null)
+            var icon = Icon.FromHandle(iconHandle);
+            if (icon != null)
             {
                 // An existing target is deleted before the new file is created and written.
                 if (ZlpIOHelper.FileExists(pSPathToSave))
@@ -179,7 +178,7 @@ namespace BusinessLayer.Common.Utils
                 using (var fs = new FileStream(ZlpIOHelper.CreateFileHandle(pSPathToSave, CreationDisposition.CreateAlways,
                         FileAccess.GenericRead | FileAccess.GenericWrite, FileShare.Read | FileShare.Write), System.IO.FileAccess.Write))
                 {
-                    icn.Save(fs);
+                    icon.Save(fs);
                 }
             }
 
